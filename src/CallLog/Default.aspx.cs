@@ -129,9 +129,14 @@ public class CallLog_Default : System.Web.UI.Page
         }
         
         DataTable dt = new DataTable();
-        dt.Load(dbCmd.ExecuteReader());
-
-        dbConn.Close();
+        try
+        {
+            dt.Load(dbCmd.ExecuteReader());
+        }
+        finally
+        {
+            dbConn.Close();
+        }
 
         // FilePath is computed here, not stored in the table.
         DataColumn dcFilePath = new DataColumn("FilePath", typeof(System.String));

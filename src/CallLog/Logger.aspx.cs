@@ -39,9 +39,14 @@ public class CallLog_Logger : System.Web.UI.Page
         dbCmd.CommandText = "select * from status_list";
 
         DataTable dt = new DataTable();
-        dt.Load(dbCmd.ExecuteReader());
-
-        dbConn.Close();
+        try
+        {
+            dt.Load(dbCmd.ExecuteReader());
+        }
+        finally
+        {
+            dbConn.Close();
+        }
 
         GridView1.DataSource = dt;
         GridView1.DataBind();
