@@ -8,7 +8,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 
 using System.Data.Odbc;
-using System.Data;
 using System.Drawing;
 
 
