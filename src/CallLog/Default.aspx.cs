@@ -288,11 +288,10 @@ public class CallLog_Default : System.Web.UI.Page
             return paramDt;
         }
 
-        string tmpDtString = paramDt;
         string[] tmpDt;
         string strDt;
 
-        tmpDt = tmpDtString.Split('/');
+        tmpDt = paramDt.Split('/');
         // Only the first two '/' parts are swapped; the time stays on the year part, e.g.
         // "07/03/2009 10:00:00" becomes "03/07/2009 10:00:00". Fewer than two '/' throws
         // IndexOutOfRangeException.
@@ -339,7 +338,7 @@ public class CallLog_Default : System.Web.UI.Page
                 {
                     // Uses the path shown in the row's label, so a row whose file has since been
                     // removed is skipped.
-                    strFilePath = ((Label)strRow.FindControl("lblFilePath")).Text.ToString();
+                    strFilePath = ((Label)strRow.FindControl("lblFilePath")).Text;
                     if (strFilePath != "" && File.Exists(Server.MapPath(strFilePath)))
                     {
                         strFilePaths = strFilePaths + strFilePath + ",";
