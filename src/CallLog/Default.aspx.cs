@@ -331,14 +331,14 @@ public class CallLog_Default : System.Web.UI.Page
 
         zipOSPath.SetLevel(5); // 0 - store only to 9 - means best compression
 
-            foreach (GridViewRow strRow in GridView1.Rows)
+            foreach (GridViewRow gvRow in GridView1.Rows)
             {
-                chkSelect = (CheckBox)strRow.FindControl("chkSelect");
+                chkSelect = (CheckBox)gvRow.FindControl("chkSelect");
                 if (chkSelect.Checked == true)
                 {
                     // Uses the path shown in the row's label, so a row whose file has since been
                     // removed is skipped.
-                    strFilePath = ((Label)strRow.FindControl("lblFilePath")).Text;
+                    strFilePath = ((Label)gvRow.FindControl("lblFilePath")).Text;
                     if (strFilePath != "" && File.Exists(Server.MapPath(strFilePath)))
                     {
                         strFilePaths = strFilePaths + strFilePath + ",";
@@ -349,15 +349,15 @@ public class CallLog_Default : System.Web.UI.Page
                         // up flat in the archive.
                         ZipEntry ze = new ZipEntry(fi.Name);
 
-                        FileStream strFS = File.OpenRead(Server.MapPath(strFilePath));
+                        FileStream fs = File.OpenRead(Server.MapPath(strFilePath));
                         // The whole recording is read into memory; Int32 limits each file to about
                         // 2 GB.
-                        byte[] buffer = new byte[Convert.ToInt32(strFS.Length)];
-                        strFS.Read(buffer, 0, Convert.ToInt32(strFS.Length));
+                        byte[] buffer = new byte[Convert.ToInt32(fs.Length)];
+                        fs.Read(buffer, 0, Convert.ToInt32(fs.Length));
 
                         ze.DateTime = fi.LastWriteTime;
-                        ze.Size = strFS.Length;
-                        strFS.Close();
+                        ze.Size = fs.Length;
+                        fs.Close();
 
                         // Size and time are set before PutNextEntry writes the entry header.
                         zipOSPath.PutNextEntry(ze);
